@@ -12,7 +12,7 @@ using System.Windows.Forms;
 
 class MainForm : Form
 {
-    const string Server = "https://cart.example";
+    readonly string Server = Environment.GetEnvironmentVariable("CART_SERVER") ?? "https://cart.example";
     readonly JavaScriptSerializer json = new JavaScriptSerializer { MaxJsonLength = 10000000 };
     readonly HttpClient http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
     readonly string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CartMonitor");
@@ -78,7 +78,7 @@ class MainForm : Form
             catch(Exception ex){info.Text=ex.Message;} finally{login.Enabled=true;}
         };
 
-        workspace = new Panel { Dock = DockStyle.Fill, Visible = false }; Controls.Add(workspace); workspace.BringToFront();
+        workspace = new Panel { Dock = DockStyle.Fill }; Controls.Add(workspace); workspace.BringToFront();
         var top = new Panel { Dock = DockStyle.Top, Height = 160 }; workspace.Controls.Add(top);
         account = new Label { Left = 16, Top = 12, Width = 480, Height = 26 }; top.Controls.Add(account);
         var logout = ButtonAt("退出登录", 1000, 8, 120, top); logout.Anchor = AnchorStyles.Top|AnchorStyles.Right;
@@ -104,6 +104,9 @@ class MainForm : Form
         // flips the current state.
         toggle.Click += async (s, e) => { if (videos.CurrentRow == null) return; var row=videos.CurrentRow; try{ await Api("/api/videos/"+row.Cells[0].Value,"PATCH",new{active=Convert.ToString(row.Cells[5].Value)!="是"}); await Poll(); }catch(Exception ex){info.Text=ex.Message;} };
         history = Grid("记录ID","视频ID","检查时间","结果","变化 / 说明"); historyPage.Controls.Add(history);
+        // Hidden only now: a hidden panel is not laid out, so the Top|Right anchors above would be
+        // taken against its 200-px default width and push those buttons off the window.
+        workspace.Visible = false;
     }
     DataGridView Grid(params string[] names)
     {
@@ -211,3 +214,5 @@ class MainForm : Form
     void SaveHistory(){File.WriteAllText(HistoryPath(),json.Serialize(saved),Encoding.UTF8);}
     void LoadHistory(){saved.Clear();history.Rows.Clear();if(File.Exists(HistoryPath())){try{saved=json.Deserialize<List<Dictionary<string,object>>>(File.ReadAllText(HistoryPath(),Encoding.UTF8));foreach(var r in saved)AddHistory(r);}catch{saved.Clear();}}}
 }
+
+static class Program { [STAThread] static void Main() => Application.Run(new MainForm()); }
