@@ -48,7 +48,9 @@ class MainForm : Form
         // Closing the window only hides it to the tray; the tray, timer and popup are cleaned up
         // only after the exit menu sets quitting.
         FormClosing += (s, e) => { if (!quitting) { e.Cancel = true; Hide(); } else { tray.Visible = false; tray.Dispose(); timer.Stop(); if (popup != null) popup.ForceClose(); } };
-        Resize += (s, e) => { if (WindowState == FormWindowState.Minimized) Hide(); };
+        // Restored once hidden: under Mono a form shown while still minimised gets another Resize
+        // as Minimized and hides again, so the tray could never bring it back.
+        Resize += (s, e) => { if (WindowState == FormWindowState.Minimized) { Hide(); WindowState = FormWindowState.Normal; } };
         timer = new Timer { Interval = 2000 };
         timer.Tick += async (s, e) => await Poll();
         timer.Start();
