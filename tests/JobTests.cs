@@ -156,7 +156,7 @@ public class JobTests
             server.Check(1, "on", null); server.Check(1, "off", null);
             c.Until(() => c.Popup != null && c.F<Queue<string>>("notifications").Count == 1);
             var first = c.Popup; var close = (Button)c.On(() => first.Controls[1]); var area = Screen.PrimaryScreen.WorkingArea;
-            Assert.Equal(new[] { area.Right - 12, area.Bottom - 12 }, c.On(() => new[] { first.Right, first.Bottom }));
+            c.Until(() => first.Right == area.Right - 12 && first.Bottom == area.Bottom - 12); // the window manager may report it late
             c.Do(() => first.Close());
             Assert.True(c.On(() => first.Visible && !close.Enabled && close.Text.EndsWith("秒后可关闭")));
             Assert.Single(c.On(() => Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "ResultPopup").ToList()));
@@ -190,6 +190,7 @@ public class JobTests
             c.Do(() => c.Form.Close()); Assert.False(c.On(visible));
             c.Menu("打开客户端"); c.Until(visible);
             c.Do(() => c.Form.WindowState = FormWindowState.Minimized); c.Until(() => !visible());
+            Thread.Sleep(1000); // as a user's click would, let the window manager finish restoring the hidden window
             c.Do(() => typeof(NotifyIcon).GetMethod("OnDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(c.F<NotifyIcon>("tray"), new object[] { EventArgs.Empty }));
             c.Until(visible);
             OneVideo(c); server.Check(1, "on", null); c.Until(() => c.Popup != null); var popup = c.Popup;
