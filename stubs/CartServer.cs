@@ -21,6 +21,7 @@ public class CartServer
     readonly List<Video> videos = new List<Video>();
     readonly List<Dictionary<string, object>> results = new List<Dictionary<string, object>>(), alerts = new List<Dictionary<string, object>>();
     static long Now => DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+    bool Admin(string user) => accounts[user].Length > 2 && accounts[user][2] == "admin";
 
     /// <summary>Accounts are "name:password" or "name:password:admin".</summary>
     public CartServer(int port, IEnumerable<string> users)
@@ -73,11 +74,11 @@ public class CartServer
         if (!tokens.TryGetValue(auth, out user)) throw new Refused(401, "登录已失效，请重新登录");
         long after = Convert.ToInt64(q.QueryString["after"] ?? "0");
         var mine = videos.Where(v => v.Owner == user);
-        if (method == "GET" && path == "/api/me") return new { username = user, admin = accounts[user].Contains("admin") ? 1 : 0 };
+        if (method == "GET" && path == "/api/me") return new { username = user, admin = Admin(user) ? 1 : 0 };
         if (method == "POST" && path == "/api/logout") { tokens.Remove(auth); return new { ok = true }; }
         if (method == "GET" && path == "/api/videos") return mine.Select(v => v.Row);
         if (method == "GET" && path == "/api/results") return results.Where(r => Convert.ToInt64(r["id"]) > after && mine.Any(v => Equals(v.Row["id"], r["video_id"])));
-        if (method == "GET" && path == "/api/alerts") { if (!accounts[user].Contains("admin")) throw new Refused(403, "仅管理员可查看登录提醒"); return alerts.Where(a => Convert.ToInt64(a["id"]) > after); }
+        if (method == "GET" && path == "/api/alerts") { if (!Admin(user)) throw new Refused(403, "仅管理员可查看登录提醒"); return alerts.Where(a => Convert.ToInt64(a["id"]) > after); }
         if (method == "POST" && path == "/api/videos")
         {
             var url = Convert.ToString(body["url"]);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
@@ -46,9 +47,9 @@ class Client : IDisposable
     public void Click(string text) => Do(() => ((Button)Find(Form, text)).PerformClick());
     public void Menu(string text) => Do(() => F<NotifyIcon>("tray").ContextMenuStrip.Items.Cast<ToolStripItem>().First(i => i.Text == text).PerformClick());
     /// <summary>Every text the bottom bar shows from now on, since a poll soon overwrites it.</summary>
-    public System.Collections.Generic.List<string> Watch()
+    public List<string> Watch()
     {
-        var seen = new System.Collections.Generic.List<string>(); var info = F<Label>("info");
+        var seen = new List<string>(); var info = F<Label>("info");
         Do(() => info.TextChanged += (s, e) => seen.Add(info.Text)); return seen;
     }
     public void SignIn(string user, string password, bool ok = true)
