@@ -83,7 +83,7 @@ public class CartServer
         {
             var url = Convert.ToString(body["url"]);
             if (!url.StartsWith("http://") && !url.StartsWith("https://")) throw new Refused(400, "链接必须以 http:// 或 https:// 开头：" + url);
-            var v = new Video { Owner = user, Added = Now, Row = new Dictionary<string, object> { { "id", (long)videos.Count + 1 }, { "url", url }, { "current_state", null }, { "pending_off", null }, { "last_check", null }, { "next_check", Now + 360 }, { "active", 1 }, { "error", null } } };
+            long now = Now; var v = new Video { Owner = user, Added = now, Row = new Dictionary<string, object> { { "id", (long)videos.Count + 1 }, { "url", url }, { "current_state", null }, { "pending_off", null }, { "last_check", null }, { "next_check", now + 360 }, { "active", 1 }, { "error", null } } };
             videos.Add(v); return v.Row;
         }
         if (method == "PATCH" && path.StartsWith("/api/videos/"))
