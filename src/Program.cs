@@ -45,9 +45,9 @@ class MainForm : Form
         menu.Items.Add("打开网站 / 管理用户", null, (s, e) => System.Diagnostics.Process.Start(Server));
         menu.Items.Add("退出程序", null, (s, e) => { quitting = true; Close(); });
         tray.ContextMenuStrip = menu; tray.DoubleClick += (s, e) => ShowMain();
-        // Closing the window only hides it to the tray; the tray, timer and popup are cleaned up
-        // only after the exit menu sets quitting.
-        FormClosing += (s, e) => { if (!quitting) { e.Cancel = true; Hide(); } else { tray.Visible = false; tray.Dispose(); timer.Stop(); if (popup != null) popup.ForceClose(); } };
+        // The user's close only hides the window to the tray; the tray, timer and popup are cleaned
+        // up after the exit menu sets quitting, or when Windows ends the session.
+        FormClosing += (s, e) => { if (!quitting && e.CloseReason == CloseReason.UserClosing) { e.Cancel = true; Hide(); } else { tray.Visible = false; tray.Dispose(); timer.Stop(); if (popup != null) popup.ForceClose(); } };
         // Restored once hidden: under Mono a form shown while still minimised gets another Resize
         // as Minimized and hides again, so the tray could never bring it back.
         Resize += (s, e) => { if (WindowState == FormWindowState.Minimized) { Hide(); WindowState = FormWindowState.Normal; } };
@@ -75,7 +75,8 @@ class MainForm : Form
         loginPanel.Controls.Add(new Label { Text = "密码", Left = 60, Top = 160 }); loginPanel.Controls.Add(passBox);
         var login = ButtonAt("登录", 60, 235, 320, loginPanel); login.Click += async (s, e) => {
             login.Enabled = false;
-            // The cursor is reset so a fresh sign-in fetches results from the start.
+            // The cursor is reset so a fresh sign-in fetches every result that the account's
+            // history (LoadHistory) does not already hold.
             try{ var r=(Dictionary<string,object>)await Api("/api/login","POST",new{username=userBox.Text.Trim(),password=passBox.Text}); token=Str(r,"token"); var u=(Dictionary<string,object>)r["user"]; username=Str(u,"username"); passBox.Clear(); cursor=0; SaveSession(); await EnterSession(); }
             catch(Exception ex){info.Text=ex.Message;} finally{login.Enabled=true;}
         };
@@ -135,13 +136,13 @@ class MainForm : Form
     async Task EnterSession()
     {
         // History is loaded only after the username is known, because the history file path
-        // depends on it.
-        var me=await Api("/api/me");username=Str(me,"username");isAdmin=Convert.ToInt32(me["admin"])==1;LoadHistory();account.Text="当前账户："+username;loginPanel.Visible=false;workspace.Visible=true;info.Text="已登录；服务器负责持续检测。";SaveSession();await Poll();
+        // depends on it; busy keeps the timer's polls from saving over that file before then.
+        busy=true;Dictionary<string,object> me;try{me=await Api("/api/me");}finally{busy=false;}username=Str(me,"username");isAdmin=Convert.ToInt32(me["admin"])==1;LoadHistory();account.Text="当前账户："+username;loginPanel.Visible=false;workspace.Visible=true;info.Text="已登录；服务器负责持续检测。";SaveSession();await Poll();
     }
-    async Task Logout(){generation++;try{await Api("/api/logout","POST",null);}catch{}
+    async Task Logout(){generation++;try{await Api("/api/logout","POST",null);}catch{}generation++;
         // The generation is bumped before the logout request is awaited, so a poll already in
-        // flight throws away its data; the logout call's own failure is ignored so local sign-out
-        // still happens.
+        // flight throws away its data, and again after it, so a poll the timer started meanwhile
+        // does too; the logout call's own failure is ignored so local sign-out still happens.
         token="";username="";cursor=0;alertCursor=0;isAdmin=false;notifications.Clear();urgent.Clear();saved.Clear();videos.Rows.Clear();history.Rows.Clear();if(popup!=null)popup.ForceClose();File.Delete(Path.Combine(folder,"session.dat"));workspace.Visible=false;loginPanel.Visible=true;}
     async Task Poll()
     {
@@ -153,7 +154,10 @@ class MainForm : Form
             // A logout during the await bumps the generation, so a poll started under the old
             // account stops here instead of filling the cleared grids.
             if(gen!=generation)return;
+            // The selected video is selected again after the refill, so the toggle acts on it.
+            var sel=videos.CurrentRow?.Cells[0].Value;
             videos.Rows.Clear(); foreach(Dictionary<string,object> r in rows)videos.Rows.Add(r["id"],r["url"],r["pending_off"]!=null?"疑似掉车，待确认":State(Str(r,"current_state")),Date(r["last_check"]),Date(r["next_check"]),Convert.ToInt32(r["active"])==1?"是":"否",r["error"]);
+            foreach(DataGridViewRow x in videos.Rows)if(Equals(x.Cells[0].Value,sel))videos.CurrentCell=x.Cells[0];
             var results=(object[])await Request("/api/results?after="+cursor,"GET",null);
             if(gen!=generation)return;
             // Each new result advances the cursor to the highest id seen, so the next poll asks
@@ -214,7 +218,11 @@ class MainForm : Form
     /// </summary>
     string HistoryPath(){string hash=BitConverter.ToString(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(username))).Replace("-","");return Path.Combine(folder,hash+".history");}
     void SaveHistory(){File.WriteAllText(HistoryPath(),json.Serialize(saved),Encoding.UTF8);}
-    void LoadHistory(){saved.Clear();history.Rows.Clear();if(File.Exists(HistoryPath())){try{saved=json.Deserialize<List<Dictionary<string,object>>>(File.ReadAllText(HistoryPath(),Encoding.UTF8));foreach(var r in saved)AddHistory(r);}catch{saved.Clear();}}}
+    /// <summary>
+    /// The cursors are raised past the entries the history already holds, so signing in again
+    /// does not fetch, show and notify them twice; alerts are kept with the id "登录 #N".
+    /// </summary>
+    void LoadHistory(){saved.Clear();history.Rows.Clear();if(File.Exists(HistoryPath())){try{saved=json.Deserialize<List<Dictionary<string,object>>>(File.ReadAllText(HistoryPath(),Encoding.UTF8));foreach(var r in saved){AddHistory(r);if(Str(r,"state")=="login_alert")alertCursor=Math.Max(alertCursor,Convert.ToInt64(Str(r,"id").Substring(4)));else cursor=Math.Max(cursor,Convert.ToInt64(r["id"]));}}catch{saved.Clear();}}}
 }
 
 static class Program { [STAThread] static void Main() => Application.Run(new MainForm()); }

@@ -34,6 +34,7 @@ public class JobTests
     }
     static Client SignedIn(string user = "alice", string password = "secret") { var c = new Client(); c.SignIn(user, password); return c; }
     static void OneVideo(Client c) { c.Save("https://v.example/1"); c.Until(() => c.Rows("videos").Length == 1); }
+    static void Use(Client c, Gate gate) => c.Do(() => c.Form.GetType().GetField("http", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(c.Form, new HttpClient(gate)));
 
     [Fact]
     public void Start()
@@ -105,10 +106,13 @@ public class JobTests
     {
         using (var c = SignedIn())
         {
-            OneVideo(c);
-            Action toggle = () => c.Do(() => { var g = c.F<DataGridView>("videos"); g.CurrentCell = g.Rows[0].Cells[0]; c.Button("暂停 / 恢复选中视频").PerformClick(); });
-            toggle(); c.Until(() => c.Rows("videos")[0][5] == "否"); Assert.Equal("—", c.Rows("videos")[0][4]);
-            toggle(); c.Until(() => c.Rows("videos")[0][5] == "是");
+            c.Save("https://v.example/1\r\nhttps://v.example/2"); c.Until(() => c.Rows("videos").Length == 2);
+            Action<int> select = i => c.Do(() => { var g = c.F<DataGridView>("videos"); g.CurrentCell = g.Rows[i].Cells[0]; });
+            select(0); c.Click("暂停 / 恢复选中视频"); c.Until(() => c.Rows("videos")[0][5] == "否"); Assert.Equal("—", c.Rows("videos")[0][4]);
+            select(0); c.Click("暂停 / 恢复选中视频"); c.Until(() => c.Rows("videos")[0][5] == "是");
+            // The second video stays selected through a poll's refill of the grid.
+            select(1); var seen = c.Watch(); c.Until(() => seen.Count(s => s.StartsWith("最近同步")) > 1);
+            c.Click("暂停 / 恢复选中视频"); c.Until(() => c.Rows("videos")[1][5] == "否"); Assert.Equal("是", c.Rows("videos")[0][5]);
         }
     }
 
@@ -144,6 +148,9 @@ public class JobTests
             Assert.Equal(new[] { "登录 #2", "登录 #1", "1" }, c.Rows("history").Select(r => r[0]));
             Assert.Contains("甲地登录", c.On(() => c.Popup.Controls[0].Text));
             Assert.Equal(1, c.On(() => c.F<Queue<string>>("urgent").Count)); Assert.Equal(1, c.On(() => c.F<Queue<string>>("notifications").Count));
+            // Signed in again, the account's history holds them all: nothing is fetched or shown twice.
+            c.Click("退出登录"); c.Until(() => c.Shown("loginPanel")); c.SignIn("bob", "pw"); c.Until(() => c.Text("info").StartsWith("最近同步"));
+            Assert.Equal(3, c.Rows("history").Length); Assert.Null(c.Popup);
         }
     }
 
@@ -215,8 +222,10 @@ public class JobTests
     {
         var old = Enumerable.Range(1, 2100).Select(i => new Dictionary<string, object> { { "id", i }, { "video_id", 1 }, { "checked", 0 }, { "state", "on" }, { "error", null }, { "event", null } });
         Directory.CreateDirectory(Path.GetDirectoryName(History("alice"))); File.WriteAllText(History("alice"), new JavaScriptSerializer().Serialize(old));
-        using (var c = SignedIn())
+        using (var c = new Client())
         {
+            // The profile reply comes after a timer tick: no poll may save over the history first.
+            var me = new Gate("/api/me"); Use(c, me); c.SignIn("alice", "secret", false); c.Until(() => me.Held); Thread.Sleep(2500); me.Open.SetResult(true);
             c.Until(() => c.Text("info").StartsWith("最近同步"));
             var rows = c.Rows("history"); Assert.Equal(2000, rows.Length); Assert.Equal(new[] { "2100", "101" }, new[] { rows[0][0], rows[1999][0] });
             var saved = c.On(() => c.F<List<Dictionary<string, object>>>("saved")); Assert.Equal(2000, saved.Count); Assert.Equal(101, saved[0]["id"]);
@@ -229,25 +238,34 @@ public class JobTests
         using (var c = SignedIn())
         {
             OneVideo(c);
-            var gate = new Gate(); c.Do(() => c.Form.GetType().GetField("http", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(c.Form, new HttpClient(gate)));
+            var gate = new Gate("/api/videos"); Use(c, gate);
             c.Until(() => gate.Held);
             c.Click("退出登录"); c.Until(() => c.Shown("loginPanel"));
             gate.Open.SetResult(true); c.Until(() => !c.F<bool>("busy"));
             Assert.Empty(c.Rows("videos"));
+            // A poll the timer starts while the logout request is awaited stops too.
+            c.SignIn("alice", "secret"); c.Until(() => c.Rows("videos").Length == 1);
+            var logout = new Gate("/api/logout"); Use(c, logout); c.Click("退出登录"); c.Until(() => logout.Held);
+            var poll = new Gate("/api/videos"); Use(c, poll); c.Until(() => poll.Held);
+            logout.Open.SetResult(true); c.Until(() => c.Shown("loginPanel"));
+            poll.Open.SetResult(true); c.Until(() => !c.F<bool>("busy"));
+            Assert.Empty(c.Rows("videos"));
         }
     }
 
-    /// <summary>Holds a poll's video list, already fetched, until the test opens it.</summary>
+    /// <summary>Holds one call until the test opens it: a GET with its reply already fetched, any other before it is sent.</summary>
     class Gate : DelegatingHandler
     {
         public readonly TaskCompletionSource<bool> Open = new TaskCompletionSource<bool>();
         public volatile bool Held;
-        public Gate() : base(new HttpClientHandler()) { }
+        readonly string path;
+        public Gate(string path) : base(new HttpClientHandler()) { this.path = path; }
         protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage q, CancellationToken t)
         {
-            var r = await base.SendAsync(q, t);
-            if (q.Method == HttpMethod.Get && q.RequestUri.AbsolutePath == "/api/videos") { Held = true; await Open.Task; }
-            return r;
+            if (q.RequestUri.AbsolutePath != path) return await base.SendAsync(q, t);
+            var r = q.Method == HttpMethod.Get ? await base.SendAsync(q, t) : null;
+            Held = true; await Open.Task;
+            return r ?? await base.SendAsync(q, t);
         }
     }
 }
