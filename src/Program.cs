@@ -77,7 +77,7 @@ class MainForm : Form
             login.Enabled = false;
             // The cursor is reset so a fresh sign-in fetches every result that the account's
             // history (LoadHistory) does not already hold.
-            try{ var r=(Dictionary<string,object>)await Api("/api/login","POST",new{username=userBox.Text.Trim(),password=passBox.Text}); token=Str(r,"token"); var u=(Dictionary<string,object>)r["user"]; username=Str(u,"username"); passBox.Clear(); cursor=0; SaveSession(); await EnterSession(); }
+            try{ var r=await Api("/api/login","POST",new{username=userBox.Text.Trim(),password=passBox.Text}); token=Str(r,"token"); var u=(Dictionary<string,object>)r["user"]; username=Str(u,"username"); passBox.Clear(); cursor=0; SaveSession(); await EnterSession(); }
             catch(Exception ex){info.Text=ex.Message;} finally{login.Enabled=true;}
         };
 
