@@ -42,8 +42,8 @@ public class JobTests
         using (var c = new Client())
         {
             Assert.Equal("视频挂车监测", c.On(() => c.Form.Text));
-            Assert.True(c.Shown("loginPanel") && !c.Shown("workspace") && c.F<NotifyIcon>("tray").Visible);
-            Assert.True(c.F<Timer>("timer").Enabled); Assert.Equal(2000, c.F<Timer>("timer").Interval);
+            Assert.True(c.Shown("loginPanel") && !c.Shown("workspace") && c.Field<NotifyIcon>("tray").Visible);
+            Assert.True(c.Field<Timer>("timer").Enabled); Assert.Equal(2000, c.Field<Timer>("timer").Interval);
         }
     }
 
@@ -53,10 +53,10 @@ public class JobTests
         using (var c = new Client())
         {
             c.SignIn("alice", "wrong", false);
-            c.Until(() => c.F<Label>("info").Text == "用户名或密码错误"); Assert.True(c.Shown("loginPanel"));
+            c.Until(() => c.Field<Label>("info").Text == "用户名或密码错误"); Assert.True(c.Shown("loginPanel"));
             c.SignIn("alice", "secret");
             Assert.Equal("当前账户：alice", c.Text("account"));
-            Assert.DoesNotContain(c.F<string>("token"), File.ReadAllText(Session));
+            Assert.DoesNotContain(c.Field<string>("token"), File.ReadAllText(Session));
             // Laid out before it was hidden, the workspace keeps these buttons inside the window.
             foreach (var b in new[] { "退出登录", "网站 / 用户管理", "保存到服务器" }) Assert.InRange(c.On(() => c.Button(b).Right), 900, c.On(() => c.Form.ClientSize.Width));
         }
@@ -107,7 +107,7 @@ public class JobTests
         using (var c = SignedIn())
         {
             c.Save("https://v.example/1\r\nhttps://v.example/2"); c.Until(() => c.Rows("videos").Length == 2);
-            Action<int> select = i => c.Do(() => { var g = c.F<DataGridView>("videos"); g.CurrentCell = g.Rows[i].Cells[0]; });
+            Action<int> select = i => c.Do(() => { var g = c.Field<DataGridView>("videos"); g.CurrentCell = g.Rows[i].Cells[0]; });
             select(0); c.Click("暂停 / 恢复选中视频"); c.Until(() => c.Rows("videos")[0][5] == "否"); Assert.Equal("—", c.Rows("videos")[0][4]);
             select(0); c.Click("暂停 / 恢复选中视频"); c.Until(() => c.Rows("videos")[0][5] == "是");
             // The second video stays selected through a poll's refill of the grid.
@@ -127,7 +127,7 @@ public class JobTests
             var h = c.Rows("history");
             Assert.Equal(new[] { "有车", "已确认掉车", "无车", "有车" }, h.Select(r => r[3]));
             Assert.StartsWith("重新挂车：", h[0][4]); Assert.Matches("^掉车区间：.+ 至 .+；确认：", h[1][4]); Assert.Equal("超时", h[2][4]);
-            Assert.Contains("结果：有车", c.On(() => c.Popup.Controls[0].Text)); Assert.Equal(3, c.On(() => c.F<Queue<string>>("notifications").Count));
+            Assert.Contains("结果：有车", c.On(() => c.Popup.Controls[0].Text)); Assert.Equal(3, c.On(() => c.Field<Queue<string>>("notifications").Count));
         }
         using (var c = new Client())
         {
@@ -147,7 +147,7 @@ public class JobTests
             c.SignIn("bob", "pw"); c.Until(() => c.Rows("history").Length == 3);
             Assert.Equal(new[] { "登录 #2", "登录 #1", "1" }, c.Rows("history").Select(r => r[0]));
             Assert.Contains("甲地登录", c.On(() => c.Popup.Controls[0].Text));
-            Assert.Equal(1, c.On(() => c.F<Queue<string>>("urgent").Count)); Assert.Equal(1, c.On(() => c.F<Queue<string>>("notifications").Count));
+            Assert.Equal(1, c.On(() => c.Field<Queue<string>>("urgent").Count)); Assert.Equal(1, c.On(() => c.Field<Queue<string>>("notifications").Count));
             // Signed in again, the account's history holds them all: nothing is fetched or shown twice.
             c.Click("退出登录"); c.Until(() => c.Shown("loginPanel")); c.SignIn("bob", "pw"); c.Until(() => c.Text("info").StartsWith("最近同步"));
             Assert.Equal(3, c.Rows("history").Length); Assert.Null(c.Popup);
@@ -161,7 +161,7 @@ public class JobTests
         {
             OneVideo(c);
             server.Check(1, "on", null); server.Check(1, "off", null);
-            c.Until(() => c.Popup != null && c.F<Queue<string>>("notifications").Count == 1);
+            c.Until(() => c.Popup != null && c.Field<Queue<string>>("notifications").Count == 1);
             var first = c.Popup; var close = (Button)c.On(() => first.Controls[1]); var area = Screen.PrimaryScreen.WorkingArea;
             c.Until(() => first.Right == area.Right - 12 && first.Bottom == area.Bottom - 12); // the window manager may report it late
             c.Do(() => first.Close());
@@ -179,9 +179,9 @@ public class JobTests
         {
             OneVideo(c); server.Check(1, "on", null); server.Check(1, "off", null);
             c.Until(() => c.Rows("history").Length == 2 && c.Popup != null);
-            var token = c.F<string>("token");
+            var token = c.Field<string>("token");
             c.Click("退出登录"); c.Until(() => c.Shown("loginPanel"));
-            Assert.True(c.On(() => c.Rows("videos").Length + c.Rows("history").Length + c.F<Queue<string>>("notifications").Count == 0 && c.Popup == null));
+            Assert.True(c.On(() => c.Rows("videos").Length + c.Rows("history").Length + c.Field<Queue<string>>("notifications").Count == 0 && c.Popup == null));
             Assert.False(File.Exists(Session));
             var web = new WebClient(); web.Headers["Authorization"] = "Bearer " + token;
             Assert.Throws<WebException>(() => web.DownloadString(Environment.GetEnvironmentVariable("CART_SERVER") + "/api/me"));
@@ -198,7 +198,7 @@ public class JobTests
             c.Menu("打开客户端"); c.Until(visible);
             c.Do(() => c.Form.WindowState = FormWindowState.Minimized); c.Until(() => !visible());
             Thread.Sleep(1000); // as a user's click would, let the window manager finish restoring the hidden window
-            c.Do(() => typeof(NotifyIcon).GetMethod("OnDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(c.F<NotifyIcon>("tray"), new object[] { EventArgs.Empty }));
+            c.Do(() => typeof(NotifyIcon).GetMethod("OnDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(c.Field<NotifyIcon>("tray"), new object[] { EventArgs.Empty }));
             c.Until(visible);
             OneVideo(c); server.Check(1, "on", null); c.Until(() => c.Popup != null); var popup = c.Popup;
             c.Dispose(); // 退出程序
@@ -228,7 +228,7 @@ public class JobTests
             var me = new Gate("/api/me"); Use(c, me); c.SignIn("alice", "secret", false); c.Until(() => me.Held); Thread.Sleep(2500); me.Open.SetResult(true);
             c.Until(() => c.Text("info").StartsWith("最近同步"));
             var rows = c.Rows("history"); Assert.Equal(2000, rows.Length); Assert.Equal(new[] { "2100", "101" }, new[] { rows[0][0], rows[1999][0] });
-            var saved = c.On(() => c.F<List<Dictionary<string, object>>>("saved")); Assert.Equal(2000, saved.Count); Assert.Equal(101, saved[0]["id"]);
+            var saved = c.On(() => c.Field<List<Dictionary<string, object>>>("saved")); Assert.Equal(2000, saved.Count); Assert.Equal(101, saved[0]["id"]);
         }
     }
 
@@ -241,14 +241,14 @@ public class JobTests
             var gate = new Gate("/api/videos"); Use(c, gate);
             c.Until(() => gate.Held);
             c.Click("退出登录"); c.Until(() => c.Shown("loginPanel"));
-            gate.Open.SetResult(true); c.Until(() => !c.F<bool>("busy"));
+            gate.Open.SetResult(true); c.Until(() => !c.Field<bool>("busy"));
             Assert.Empty(c.Rows("videos"));
             // A poll the timer starts while the logout request is awaited stops too.
             c.SignIn("alice", "secret"); c.Until(() => c.Rows("videos").Length == 1);
             var logout = new Gate("/api/logout"); Use(c, logout); c.Click("退出登录"); c.Until(() => logout.Held);
             var poll = new Gate("/api/videos"); Use(c, poll); c.Until(() => poll.Held);
             logout.Open.SetResult(true); c.Until(() => c.Shown("loginPanel"));
-            poll.Open.SetResult(true); c.Until(() => !c.F<bool>("busy"));
+            poll.Open.SetResult(true); c.Until(() => !c.Field<bool>("busy"));
             Assert.Empty(c.Rows("videos"));
         }
     }
